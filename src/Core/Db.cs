@@ -169,7 +169,7 @@ public sealed class Db : IDisposable
     /// <summary>
     /// Runs are kept when they overlap the window, using the same rule as spans.
     /// </summary>
-    public List<(long Start, long Last)> Runs(long from, long to) =>
+    public List<(long Start, long Last)> Runs(long from = 0, long to = long.MaxValue) =>
         Query("SELECT start, last FROM runs WHERE start <= @to AND last >= @from ORDER BY start", r => (r.GetInt64(0), r.GetInt64(1)), ("@from", from), ("@to", to));
 
     // ---- seen / alerts -----------------------------------------------------------

@@ -49,7 +49,7 @@ public static class Demo
         return new Listener
         {
             Sock = s, Proc = p, Service = p.Services.Count > 0 ? Scanner.Label(p.Services[0]) : "", Explain = explain,
-            Reach = s.Loopback ? Reach.Loopback : s.Wildcard ? Reach.AnyNetwork : Reach.Subnet,
+            Reach = s.Loopback ? Reach.ThisPc : s.Wildcard ? Reach.AnyNetwork : Reach.LocalNetwork,
             Adapter = s.Wildcard || s.Loopback ? "" : "Ethernet",
             Firewall = fw < 0 ? null : new FwVerdict { Known = true, Active = FwProfile.Private, Allowed = fw, Blocked = (FwProfile.Public | FwProfile.Private | FwProfile.Domain) & ~fw, Rules = rule == "" ? [] : [rule] },
         };
@@ -218,7 +218,7 @@ public static class Demo
                     // Only a span with a closing time is closed. Without one it stays open, with
                     // LastSeen set to now.
                     if (closed is long c)
-                        db.CloseSpan(id, c, exact: true);
+                        db.CloseSpan(id, c, known: true);
                 }
             }
             db.AddAlert(now - 1020_000, "exposed", "sync-agent.exe is listening on port 8088",

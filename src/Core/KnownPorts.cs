@@ -5,9 +5,6 @@ namespace Switchboard.Core;
 /// <summary>What a well-known or registered port normally serves, hand-chosen from the IANA service-name registry; anything not here gets an empty hint. 't' TCP, 'u' UDP, 'b' both.</summary>
 public static class KnownPorts
 {
-    /// <summary>Every mapping as a (port, tcp?) lookup table built once at start.</summary>
-    private static readonly Dictionary<(int Port, bool Tcp), string> Map = Build();
-
     // Each known port and what it serves; a port that runs the same service over both
     // TCP and UDP (DNS, Kerberos) appears once as 'b'.
     private static readonly (int Port, char Proto, string Hint)[] List =
@@ -134,6 +131,9 @@ public static class KnownPorts
         (47001, 't', "Windows Remote Management"),
         (51820, 'u', "WireGuard VPN"),
     };
+
+    /// <summary>Every mapping as a (port, tcp?) lookup table built once at start.</summary>
+    private static readonly Dictionary<(int Port, bool Tcp), string> Map = Build();
 
     /// <summary>Fills the lookup table: a 'b' entry lands under both protocols, so a port serving both is found either way.</summary>
     private static Dictionary<(int, bool), string> Build()

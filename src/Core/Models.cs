@@ -49,8 +49,17 @@ public sealed class Sock
     };
 }
 
+/// <summary>The kernel's TCP states that the code names, as the numbers <see cref="Sock.State"/> holds.</summary>
+public static class TcpState
+{
+    public const int Listen = 2, Established = 5;
+}
+
 /// <summary>One service hosted in a process: its short name and its display name.</summary>
 public sealed record Svc(string Name, string Display);
+
+/// <summary>Whether a program's file carries a valid publisher's signature; Unknown until it has been read.</summary>
+public enum Signed { Unknown, Yes, No }
 
 /// <summary>Every detail about one process that a listener or connection might want, collected once per pid in a snapshot and shared by every row that process owns.</summary>
 public sealed class Proc
@@ -84,6 +93,12 @@ public sealed class Proc
             return d is { Length: > 0 } && !d.Equals(System.IO.Path.GetFileNameWithoutExtension(Name), StringComparison.OrdinalIgnoreCase) ? d : "";
         }
     }
+}
+
+/// <summary>The firewall's network profiles, as the bits of a <see cref="FwVerdict"/> mask.</summary>
+public static class FwProfile
+{
+    public const int Domain = 1, Private = 2, Public = 4;
 }
 
 /// <summary>What the firewall would do to traffic aimed at one listener: each mask's bits name the network profiles (1 Domain, 2 Private, 4 Public); Known is false when the firewall's rules could not be read, in which case the masks mean nothing.</summary>
@@ -124,6 +139,9 @@ public sealed class FwVerdict
         return string.Join(", ", names);
     }
 }
+
+/// <summary>How far a listening socket can be reached, narrowest first.</summary>
+public enum Reach { ThisPc, LocalNetwork, AnyNetwork }
 
 /// <summary>A row under the Exposed tab: a listening socket plus its owning process, with how far it can be reached and what the firewall does about it.</summary>
 public sealed class Listener
