@@ -199,7 +199,7 @@ public sealed class MainWindow : Window
     }
 
     // The logo, loaded from the application's assets.
-    public static UIElement Logo(double size)
+    public static FrameworkElement Logo(double size)
     {
         var img = new Image
         {

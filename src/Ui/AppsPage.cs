@@ -134,8 +134,8 @@ public sealed class AppsPage : ListPage
         if (sig == _detailSig) return;
         _detailSig = sig;
 
-        var ports = new Table(("Port", 0.7), ("Usually used for", 1.5), ("Bound to", 1.2),
-                              ("Service", 1.5), ("Exposure", 2.4));
+        var ports = new Table(("Port", 0.7, false), ("Usually used for", 1.5, false), ("Bound to", 1.2, false),
+                              ("Service", 1.5, false), ("Exposure", 2.4, false));
         ports.SetRows(mine.Select(l => new[]
         {
             $"{l.Sock.Proto} {l.Sock.LocalPort}", l.Hint,
@@ -147,8 +147,8 @@ public sealed class AppsPage : ListPage
         // At most 40 connections are listed. The header still gives the full count and notes how
         // many are shown.
         var shown = conns.Take(40).ToList();
-        var links = new Table(("Local port", 0.7), ("Remote address", 1.6), ("Remote port", 0.8),
-                              ("Remote host", 2), ("State", 1), ("For", 0.8));
+        var links = new Table(("Local port", 0.7, false), ("Remote address", 1.6, false), ("Remote port", 0.8, false),
+                              ("Remote host", 2, false), ("State", 1, false), ("For", 0.8, false));
         links.SetRows(shown.Select(c => new[]
         {
             c.Sock.LocalPort.ToString(), c.Sock.RemoteText, c.Sock.RemotePort.ToString(),

@@ -65,7 +65,7 @@ namespace Switchboard.Ui
                 var p = l.Proc;
                 // Exposure cell is tinted only for listeners reachable past this PC that are also
                 // exposed.
-                Brush cell = l.Reach == Rung.Self ? null : l.Exposed ? Kit.Watch : null;
+                Brush cell = l.Reach == Reach.ThisPc ? null : l.Exposed ? Kit.Watch : null;
                 rows.Add(new GridRow
                 {
                     Key = l.Key,
@@ -120,7 +120,7 @@ namespace Switchboard.Ui
                 new[] { "Exposure", l.Exposure },
                 new[] { "Firewall rules", fw is { Known: true }
                     ? fw.Rules.Count > 0 ? string.Join("; ", fw.Rules) + (fw.Scoped ? "  (only from the addresses those rules name)" : "") : ""
-                    : l.Reach != Rung.Self ? snap.FirewallNote ?? "" : "" },
+                    : l.Reach != Reach.ThisPc ? snap.FirewallNote ?? "" : "" },
                 new[] { "Network in use now", fw is { Known: true, Active: > 0 } ? FwVerdict.Profiles(fw.Active) : "" },
                 new[] { "Open since", l.Sock.Created > 0 ? Fmt.WhenSec(l.Sock.Created) + "  (" + Fmt.Span(snap.Ts - l.Sock.Created) + ")" : "Windows does not say" },
                 new[] { "Service", l.Service },
