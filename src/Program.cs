@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using Switchboard.Core;
+using Switchboard.Ui;
 
 namespace Switchboard;
 
@@ -13,6 +14,34 @@ namespace Switchboard;
 public static class Program
 {
     [DllImport("kernel32.dll")] static extern bool AttachConsole(int pid);
+
+    [STAThread]
+    public static int Main(string[] args)
+    {
+        string action = Arg(args, "--helper");
+        bool prints = args.Contains("--port") || args.Contains("--list");
+        if (action == null && !prints && !args.Contains("--uninstall")) return new App().Run();
+
+        if (prints) AttachConsole(-1);
+        // The licence gate holds for every mode.
+        if (!Licensing.Full) { Say(Licensing.Status.Message); return 1; }
+        if (action != null) return Helper(action, args);
+        if (args.Contains("--uninstall")) { Toasts.Forget(); return 0; }
+        if (args.Contains("--list"))
+        {
+            var listeners = Scanner.Take(false, true).Listeners
+                .Select(l => Export.ListenerHeaders.Zip(Export.Row(l)).ToDictionary(c => c.First, c => c.Second));
+            Say(JsonSerializer.Serialize(listeners, Pretty));
+            return 0;
+        }
+        if (!int.TryParse(Arg(args, "--port"), out int port) || port is < 1 or > 65535)
+        {
+            Say("A port is a whole number from 1 to 65535.");
+            return 1;
+        }
+        Say(Lookup.Answer(Scanner.Take(false, true), port).Text);
+        return 0;
+    }
 
     static string Arg(string[] args, string name)
     {
