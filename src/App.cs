@@ -134,10 +134,16 @@ public sealed class App : Application
     {
         int revision = Recorder.Revision;
         bool shot = false;
+        long licenceRead = Environment.TickCount64;
         while (true)
         {
             try
             {
+                if (Environment.TickCount64 - licenceRead >= 60_000)
+                {
+                    licenceRead = Environment.TickCount64;
+                    Licensing.Recheck();
+                }
                 bool full = Licensing.Full;
                 bool visible = Dispatcher.Invoke(() => _window.IsVisible);
                 var data = new LiveData { Snap = full ? Scanner.Take(visible) : null!, Rev = Recorder.Revision, Now = Fmt.Now };

@@ -41,6 +41,13 @@ public static class Licensing
     /// <summary>The status read again from the client.</summary>
     public static void Reload() => Status = Read();
 
+    /// <summary>The status read again, and set when it has changed, so a trial ends while Switchboard runs.</summary>
+    public static void Recheck()
+    {
+        var now = Read();
+        if (now != Status) Application.Current?.Dispatcher.Invoke(() => Set(now));
+    }
+
     static LicenceStatus Read() => Paths.DevExpired ? Expired : Client.ReadStatus();
 
     public static string ShortLabel(this LicenceStatus s) => s.State switch
