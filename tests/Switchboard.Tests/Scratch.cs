@@ -12,13 +12,13 @@ public sealed class Scratch : IDisposable
 {
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "switchboard-test-" + Guid.NewGuid().ToString("N"));
 
-    public Scratch(bool demo = false, bool expired = false)
+    public Scratch(bool demo = false)
     {
         Directory.CreateDirectory(Dir);
         Paths.Override = demo ? null! : Dir;
         Environment.SetEnvironmentVariable("SWITCHBOARD_DATA_DIR", demo ? Dir : null);
         Environment.SetEnvironmentVariable("SWITCHBOARD_DEMO", demo ? "1" : null);
-        Environment.SetEnvironmentVariable("SWITCHBOARD_DEV_EXPIRED", expired ? "1" : null);
+        Environment.SetEnvironmentVariable("SWITCHBOARD_DEV_EXPIRED", null);
     }
 
     public void Dispose()
