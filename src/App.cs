@@ -23,15 +23,7 @@ public sealed class App : Application
     /// <summary>"--shot DIR": each page is saved as a picture, then the app quits.</summary>
     public static readonly bool Shooting = ShotDir is not null;
 
-    static string? ShotDir
-    {
-        get
-        {
-            var args = Environment.GetCommandLineArgs();
-            int i = Array.IndexOf(args, "--shot");
-            return i < 0 || i + 1 >= args.Length ? null : args[i + 1];
-        }
-    }
+    static string? ShotDir => Program.Arg(Environment.GetCommandLineArgs(), "--shot");
 
     static MainWindow _window = null!;
     static Forms.NotifyIcon? _icon;

@@ -43,7 +43,7 @@ public static class Program
         return 0;
     }
 
-    static string Arg(string[] args, string name)
+    internal static string Arg(string[] args, string name)
     {
         int i = Array.IndexOf(args, name);
         // Null when the flag is missing or is the last argument, so a flag with no value reads as
