@@ -23,10 +23,11 @@ public static class Program
         if (action == null && !prints && !args.Contains("--uninstall")) return new App().Run();
 
         if (prints) AttachConsole(-1);
-        // The licence gate holds for every mode.
+        // Forgetting the notification registration uses nothing the licence sells, so an
+        // uninstaller run after the trial still cleans up; the gate holds for every other mode.
+        if (args.Contains("--uninstall")) { Toasts.Forget(); return 0; }
         if (!Licensing.Full) { Say(Licensing.Status.Message); return 1; }
         if (action != null) return Helper(action, args);
-        if (args.Contains("--uninstall")) { Toasts.Forget(); return 0; }
         if (args.Contains("--list"))
         {
             var listeners = Scanner.Take(false, true).Listeners
