@@ -106,6 +106,8 @@ public sealed class Recorder
                 foreach (SpanRow s in db.OpenSpans())
                 {
                     string key = KeyOf(s);
+                    // A span this run already holds (a first sweep repeated after a failure) stays open.
+                    if (_open.TryGetValue(key, out SpanRow? held) && held.Id == s.Id) continue;
                     // A span left open by an earlier run is only carried on when the same key is
                     // listening again and its socket is no older than one interval past the span's
                     // last sighting; otherwise the gap means it closed while nothing was

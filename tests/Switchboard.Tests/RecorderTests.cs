@@ -42,6 +42,10 @@ public class RecorderTests
         Assert.True(python.OpenedKnown);
         Assert.Equal(first.Listeners.Single(l => l.Sock.LocalPort == 8000).Sock.Created, python.Opened);
 
+        // A first sweep repeated (its alerts failed after the batch) keeps the spans it holds open.
+        recorder.Record(db, first, true);
+        Assert.Equal(first.Listeners.Count, db.OpenSpans().Count);
+
         var second = Later(first, l => l.Sock.LocalPort != 8000);
         recorder.Record(db, second, false);
 
