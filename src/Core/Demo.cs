@@ -209,6 +209,8 @@ public static class Demo
 
                 void AddSpan(long opened, long? closed = null, bool known = true)
                 {
+                    // A closed span reaching past the socket's creation is left out: the open span covers that time.
+                    if (closed > l.Sock.Created) return;
                     var id = db.InsertSpan(new SpanRow
                     {
                         Proto = l.Sock.Proto, Port = l.Sock.LocalPort, Addrs = l.Sock.LocalText, App = l.Proc.Name,
