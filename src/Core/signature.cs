@@ -24,7 +24,7 @@ public static class Signature
         if (Cache.TryGetValue(path, out var hit) && hit.modified == modified) return hit.result;
 
         Result result = Read(path);
-        Cache[path] = (modified, result);
+        if (result.Signed != Signed.Unknown) Cache[path] = (modified, result);
         return result;
     }
 
