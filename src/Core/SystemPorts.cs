@@ -121,10 +121,12 @@ public static partial class SystemPorts
         // Reading starts before the wait. If netsh writes more than the pipe holds while nobody
         // reads, it blocks and would never exit.
         var read = p.StandardOutput.ReadToEndAsync();
-        // After 8 seconds the process is killed and the result is empty text. The parsers then
-        // return empty lists, and those replace the old ones.
-        if (!p.WaitForExit(8000)) { try { p.Kill(); } catch { } return ""; }
-        return read.GetAwaiter().GetResult();
+        // After 8 seconds the process is killed. A timeout or a failed call throws, so Refresh
+        // keeps the old table.
+        if (!p.WaitForExit(8000)) { try { p.Kill(); } catch { } throw new TimeoutException("netsh " + args + " timed out"); }
+        string text = read.GetAwaiter().GetResult();
+        if (p.ExitCode != 0) throw new IOException($"netsh {args} failed ({p.ExitCode})");
+        return text;
     }
 
     /// <summary>The port written in the URL, or the scheme's default port when none is written.</summary>
