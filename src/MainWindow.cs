@@ -383,8 +383,8 @@ public sealed class MainWindow : Window
         foreach (var s in rows)
         {
             var column = new StackPanel { Orientation = Orientation.Horizontal };
-            // State 1 shows as good and 2 as watch. Anything else, including 0, shows as bad.
-            column.Children.Add(Kit.Dot(s.State == 1 ? Kit.Good : s.State == 2 ? Kit.Watch : Kit.Bad, 9));
+            // State 1 shows as good, 2 as watch and 0 (nothing listening) as bad; grey until the first snapshot.
+            column.Children.Add(Kit.Dot(snap is null ? Kit.Grey : s.State == 1 ? Kit.Good : s.State == 2 ? Kit.Watch : Kit.Bad, 9));
             var port = Kit.T(s.Port.ToString(), 12.5, bold: true);
             port.Margin = new Thickness(7, 0, 7, 0);
             column.Children.Add(port);
