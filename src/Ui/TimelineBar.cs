@@ -17,7 +17,9 @@ public sealed class TimelineBar : FrameworkElement
     public TimelineBar()
     {
         Height = 16;
-        Kit.ThemeChanged += InvalidateVisual;
+        // Only a bar on screen follows the theme, so a discarded one is not kept alive by the event.
+        Loaded += (_, _) => Kit.ThemeChanged += InvalidateVisual;
+        Unloaded += (_, _) => Kit.ThemeChanged -= InvalidateVisual;
     }
 
     protected override void OnRender(DrawingContext dc)
