@@ -213,8 +213,7 @@ public sealed class App : Application
         foreach (var s in rows)
         {
             int port = s.Port;
-            // The same colours as the window's chips: 1 good, 2 watch, 0 bad, grey until the first snapshot.
-            var colour = (snap is null ? Kit.Grey : s.State == 1 ? Kit.Good : s.State == 2 ? Kit.Watch : Kit.Bad).Color;
+            var colour = Switchboard.MainWindow.FavLight(snap, s.State).Color;
             menu.Items.Add($"{port}   {s.Text}", Dot(Drawing.Color.FromArgb(colour.R, colour.G, colour.B)), (_, _) => Reveal(port));
         }
         menu.Items.Add(new Forms.ToolStripSeparator());

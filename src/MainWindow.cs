@@ -361,6 +361,10 @@ public sealed class MainWindow : Window
         _answer.Foreground = color;
     }
 
+    /// <summary>A favourite's light, here and in the tray: state 1 good, 2 watch and 0 (nothing listening) bad; grey until the first snapshot.</summary>
+    internal static SolidColorBrush FavLight(Snapshot? snap, int state) =>
+        snap is null ? Kit.Grey : state == 1 ? Kit.Good : state == 2 ? Kit.Watch : Kit.Bad;
+
     // Pinned ports, each with a light that shows its state and a short note.
     void Favourites(Snapshot? snap)
     {
@@ -383,8 +387,7 @@ public sealed class MainWindow : Window
         foreach (var s in rows)
         {
             var column = new StackPanel { Orientation = Orientation.Horizontal };
-            // State 1 shows as good, 2 as watch and 0 (nothing listening) as bad; grey until the first snapshot.
-            column.Children.Add(Kit.Dot(snap is null ? Kit.Grey : s.State == 1 ? Kit.Good : s.State == 2 ? Kit.Watch : Kit.Bad, 9));
+            column.Children.Add(Kit.Dot(FavLight(snap, s.State), 9));
             var port = Kit.T(s.Port.ToString(), 12.5, bold: true);
             port.Margin = new Thickness(7, 0, 7, 0);
             column.Children.Add(port);
