@@ -10,7 +10,6 @@ public sealed class Recorder
 
     private long _run;
 
-    private const int Interval = 60_000;
     private readonly AutoResetEvent _wake = new(false);
     private readonly Dictionary<string, SpanRow> _open = new();
 
@@ -56,7 +55,7 @@ public sealed class Recorder
             }
 
             // Index 0 is the stop handle; a wake or the timeout starts the next sweep.
-            if (WaitHandle.WaitAny(new WaitHandle[] { stop.WaitHandle, _wake }, Interval) == 0) break;
+            if (WaitHandle.WaitAny(new WaitHandle[] { stop.WaitHandle, _wake }, IntervalMs) == 0) break;
         }
 
         // Best effort on the way out: open spans and the run record get a final last-seen time,
@@ -113,7 +112,7 @@ public sealed class Recorder
                     // last sighting; otherwise the gap means it closed while nothing was
                     // recording, so it is closed at its last sighting.
                     bool againAt = now.TryGetValue(key, out List<Listener>? back)
-                        && back.Min(l => l.Sock.Created) > s.LastSeen + Interval;
+                        && back.Min(l => l.Sock.Created) > s.LastSeen + IntervalMs;
                     // A second open span with a key already taken is closed, so each key maps to
                     // at most one open span.
                     if (back is null || againAt || _open.ContainsKey(key))
