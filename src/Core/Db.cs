@@ -206,10 +206,9 @@ public sealed class Db : IDisposable
 
     public void Purge(long now)
     {
-        const long day = 86_400_000;
         // Times are in milliseconds; data older than 400 days is dropped. For example, 400 ×
         // 86,400,000 = 34,560,000,000 ms.
-        long cut = now - 400 * day;
+        long cut = now - 400 * Fmt.Day;
         // Open spans are never purged, however old their open time is.
         Exec("""
             DELETE FROM spans WHERE closed IS NOT NULL AND closed < @cut;

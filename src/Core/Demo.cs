@@ -26,7 +26,7 @@ public static class Demo
         var p = new Proc
         {
             Pid = pid, Name = name, Path = path, Description = description, Publisher = publisher,
-            Signed = signed, User = user, CommandLine = cmd, Started = _now - startedMin * 60_000L,
+            Signed = signed, User = user, CommandLine = cmd, Started = _now - startedMin * Fmt.Min,
             ParentPid = services.Length > 0 ? 812 : 6120,
             ParentName = services.Length > 0 ? "services.exe" : "explorer.exe",
             Services = [.. services],
@@ -45,7 +45,7 @@ public static class Demo
         var a = IPAddress.Parse(address);
         // An address containing a colon is treated as IPv6. Only TCP sockets get the Listen state;
         // UDP sockets keep state 0.
-        var s = new Sock { Tcp = tcp, V6 = address.Contains(':'), Local = a, LocalPort = port, State = tcp ? TcpState.Listen : 0, Pid = p.Pid, Created = _now - openMin * 60_000L };
+        var s = new Sock { Tcp = tcp, V6 = address.Contains(':'), Local = a, LocalPort = port, State = tcp ? TcpState.Listen : 0, Pid = p.Pid, Created = _now - openMin * Fmt.Min };
         return new Listener
         {
             Sock = s, Proc = p, Service = p.Services.Count > 0 ? Scanner.Label(p.Services[0]) : "", Explain = explain,
@@ -66,7 +66,7 @@ public static class Demo
         return new Conn { Proc = p, Sock = new Sock
         {
             Tcp = true, Local = IPAddress.Parse(loop ? "127.0.0.1" : "192.168.1.24"), LocalPort = localPort,
-            Remote = ip, RemotePort = remotePort, State = TcpState.Established, Pid = p.Pid, Created = _now - forSec * 1000L,
+            Remote = ip, RemotePort = remotePort, State = TcpState.Established, Pid = p.Pid, Created = _now - forSec * Fmt.Sec,
         } };
     }
     public static Snapshot Snapshot()
@@ -161,13 +161,13 @@ public static class Demo
         var rnd = new Random(7);
         db.Batch(() =>
         {
-            var start = now - 30L * 86400_000;
+            var start = now - 30 * Fmt.Day;
             foreach (var (daysAgo, lastDays) in new[] { (30.0, 19.4), (17.3, 9.1), (9.05, 3.02), (3.0, 0.0) })
             {
                 // Four runs with gaps between them. Each pair is (start, last seen) in days ago,
                 // and the last run is still touched now.
-                var r = db.StartRun(now - (long)(daysAgo * 86400000));
-                db.TouchRun(r, now - (long)(lastDays * 86400000));
+                var r = db.StartRun(now - (long)(daysAgo * Fmt.Day));
+                db.TouchRun(r, now - (long)(lastDays * Fmt.Day));
             }
             // One history per protocol, port and PID. Chrome and the DNS Client both hold UDP 5353
             // but have different PIDs, so each gets its own history.
@@ -196,12 +196,12 @@ public static class Demo
                     // Midnight d days ago, measured on whole-day boundaries of the millisecond
                     // clock, plus 4 hours and a random 0–89 minutes. For example, d = 1 gives a
                     // time between 04:00 and 05:29 yesterday.
-                    var day = now - d * 86400000L - now % 86400000L + 14400000L + rnd.Next(0, 90) * 60000L;
+                    var day = now - d * Fmt.Day - now % Fmt.Day + 4 * Fmt.Hour + rnd.Next(0, 90) * Fmt.Min;
                     // On about three days in four, an occasional program listens for 3–8 hours
                     // plus up to 59 minutes.
-                    if (occasional && rnd.Next(4) != 0) AddSpan(day, day + (3 + rnd.Next(6)) * 3600000L + rnd.Next(60) * 60000L);
-                    else if (!occasional && d % 7 == 3) AddSpan(day - 3 * 3600000L, day + 20 * 3600000L);
-                    else if (!occasional) AddSpan(day - 4 * 3600000L, day + 19 * 3600000L + 50 * 60000L);
+                    if (occasional && rnd.Next(4) != 0) AddSpan(day, day + (3 + rnd.Next(6)) * Fmt.Hour + rnd.Next(60) * Fmt.Min);
+                    else if (!occasional && d % 7 == 3) AddSpan(day - 3 * Fmt.Hour, day + 20 * Fmt.Hour);
+                    else if (!occasional) AddSpan(day - 4 * Fmt.Hour, day + 19 * Fmt.Hour + 50 * Fmt.Min);
                 }
                 // Every listener ends with an open span from its socket's creation time, so it
                 // shows as listening now.

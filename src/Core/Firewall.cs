@@ -47,7 +47,7 @@ public static class Firewall {
 	/// would draw a flow before its verdict and then move it between the buckets.
 	public static void Refresh(bool wait = false) {
 		// A read that finished less than a minute ago, on the tick clock, is reused as it stands.
-		if (_state != null && Environment.TickCount64 - _at < 60_000) return;
+		if (_state != null && Environment.TickCount64 - _at < Fmt.Min) return;
 		// Only one reader runs at a time; a second caller either returns at once or, when asked to
 		// wait, polls every 50 ms for up to 300 tries (about 15 s) until a first state exists or
 		// the running read ends.

@@ -92,7 +92,7 @@ public sealed class HistoryPage : PageBase
     {
         // The picture is redrawn at least once a minute for as long as the page stays open, so an open port and
         // the period both move along with the clock.
-        if (d.Rev == _rev && d.Now - _loadedAt < 60_000)
+        if (d.Rev == _rev && d.Now - _loadedAt < Fmt.Min)
             return;
         _rev = d.Rev;
         Load();
@@ -102,7 +102,7 @@ public sealed class HistoryPage : PageBase
     {
         var now = Fmt.Now;
         // One day is 86,400,000 ms, so a month is 30 × that, counted back from now.
-        var from = now - _days * 86_400_000L;
+        var from = now - _days * Fmt.Day;
         _loadedAt = now;
 
         var all = App.Data.Spans(from, now);
