@@ -96,7 +96,7 @@ public static class Demo
         var thunderbird = P(8804, "thunderbird.exe", @"C:\Program Files\Mozilla Thunderbird\thunderbird.exe", "Thunderbird", "Mozilla Corporation", Signed.Yes, User, null, 520);
 
         // The process table is keyed by PID, so each PID must be unique in the list below.
-        var snap = new Snapshot { Ts = _now, ActiveProfiles = 2, WithConnections = true };
+        var snap = new Snapshot { Ts = _now, ActiveProfiles = FwProfile.Private, WithConnections = true };
         foreach (var p in new[] { system, httpd, mysqld, ssh, node, python, agent, rdp, rpc, dnsCache, fdResPub, spooler, wsl, chrome, code, thunderbird })
             snap.Procs[p.Pid] = p;
         snap.Listeners =

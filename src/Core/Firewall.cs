@@ -1,6 +1,7 @@
 using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Numerics;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -95,7 +96,7 @@ public static class Firewall {
 		// Profiles are bit flags: 1 Domain, 2 Private, 4 Public; the mask keeps just those three,
 		// so a machine on a private network reports 2.
 		var s = new State { Active = Convert.ToInt32(Get(fw, "CurrentProfileTypes")!) & 7 };
-		foreach (int p in new[] { 1, 2, 4 }) {
+		foreach (int p in new[] { FwProfile.Domain, FwProfile.Private, FwProfile.Public }) {
 			if (Convert.ToBoolean(Get(fw, "FirewallEnabled", p))) s.Enabled |= p;
 			if (Convert.ToBoolean(Get(fw, "BlockAllInboundTraffic", p))) s.BlockAll |= p;
 			// A default inbound action of 1 is taken as allow; every other value leaves the
@@ -142,7 +143,7 @@ public static class Firewall {
 				case "Protocol": int.TryParse(value, out protocol); break;
 				// A rule may carry several Profile fields; they are OR-ed together.
 				case "Profile": r.Profiles |= value switch {
-					"Domain" => 1, "Private" => 2, "Public" => 4, _ => 0 }; break;
+					"Domain" => FwProfile.Domain, "Private" => FwProfile.Private, "Public" => FwProfile.Public, _ => 0 }; break;
 				case "App": r.App = Environment.ExpandEnvironmentVariables(value); break;
 				case "Svc": r.Service = value; break;
 				case "Name": r.Name = value; break;
@@ -267,7 +268,7 @@ public static class Firewall {
 		if (r.Protocol != 256 && r.Protocol != (s.Tcp ? 6 : 17)) return 0;
 		// The endpoint mapper's dynamic range is taken as TCP ports from 49152 upwards.
 		if (!r.AnyPort && !r.Ports.Any(v => s.LocalPort >= v.Item1 && s.LocalPort <= v.Item2)
-				&& !(r.DynamicRpc && s.Tcp && s.LocalPort >= 49152)) return 0;
+				&& !(r.DynamicRpc && s.Tcp && s.LocalPort >= Recorder.DynamicFrom)) return 0;
 		// A rule bound to an address covers a socket bound to one of its addresses; a socket
 		// bound to every address is left for the verdict to weigh.
 		if (r.LocalAddresses.Count > 0 && !s.Wildcard
@@ -303,8 +304,7 @@ public static class Firewall {
 			.Where(x => x.hit != 0)
 			.ToList();
 		var cited = new List<Rule>();
-		int[] profiles = { 1, 2, 4 };
-		foreach (int profile in profiles) {
+		foreach (int profile in new[] { FwProfile.Domain, FwProfile.Private, FwProfile.Public }) {
 			// A profile that is off or blocks all inbound is settled without looking at any rule.
 			if ((state.Enabled & profile) == 0) { v.Off |= profile; continue; }
 			if ((state.BlockAll & profile) != 0) { v.Blocked |= profile; continue; }
@@ -340,7 +340,7 @@ public static class Firewall {
 			v.ViaAddresses = cited.Where(r => r.LocalAddresses.Count > 0)
 				.SelectMany(r => r.LocalAddresses).Select(a => a.Split('/')[0])
 				.Where(a => IPAddress.TryParse(a, out var ip)
-					&& (int)ip.AddressFamily == (s.V6 ? 23 : 2))
+					&& ip.AddressFamily == (s.V6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork))
 				.Distinct().Take(4).ToList();
 		return v;
 	}

@@ -63,7 +63,7 @@ public static class IpTables {
 		});
 		// A listening TCP socket has no remote end, and says so in its state;
 		// the zeros in its remote fields are the kernel's silence, not a socket at 0.0.0.0.
-		foreach (var s in all) if (s.Tcp && s.State == 2) { s.Remote = null; s.RemotePort = 0; }
+		foreach (var s in all) if (s.Tcp && s.State == TcpState.Listen) { s.Remote = null; s.RemotePort = 0; }
 		return all;
 	}
 

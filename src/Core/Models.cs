@@ -25,7 +25,7 @@ public sealed class Sock
     /// UDP has no connection state, so every UDP row counts as listening; a TCP row counts only in
     /// state 2.
     /// </summary>
-    public bool Listening => !Tcp || State == 2;
+    public bool Listening => !Tcp || State == TcpState.Listen;
     public bool Loopback => IPAddress.IsLoopback(Local);
     /// <summary>
     /// Both the IPv4 and the IPv6 any-address count, so a dual-stack wildcard reads the same as an
@@ -133,9 +133,9 @@ public sealed class FwVerdict
     public static string Profiles(int mask)
     {
         var names = new List<string>();
-        if ((mask & 1) != 0) names.Add("Domain");
-        if ((mask & 2) != 0) names.Add("Private");
-        if ((mask & 4) != 0) names.Add("Public");
+        if ((mask & FwProfile.Domain) != 0) names.Add("Domain");
+        if ((mask & FwProfile.Private) != 0) names.Add("Private");
+        if ((mask & FwProfile.Public) != 0) names.Add("Public");
         return string.Join(", ", names);
     }
 }

@@ -77,7 +77,7 @@ namespace Switchboard.Ui
                                     name, Sock.StateName(c.Sock.State), c.Sock.Created > 0 ? Fmt.Span(snap.Ts - c.Sock.Created) : "–" },
                     Sort = new System.IComparable[] { null, c.Sock.Pid, c.Sock.LocalPort, null, c.Sock.RemotePort, null, null,
                         c.Sock.Created > 0 ? -c.Sock.Created : long.MaxValue },
-                    Colors = new[] { c.Proc.Signed == Signed.No ? Kit.Watch : Kit.Fg, null, null, null, null, name == "this PC" ? Kit.Faint : null, c.Sock.State == 5 ? null : Kit.Faint, null }
+                    Colors = new[] { c.Proc.Signed == Signed.No ? Kit.Watch : Kit.Fg, null, null, null, null, name == "this PC" ? Kit.Faint : null, c.Sock.State == TcpState.Established ? null : Kit.Faint, null }
                 });
             }
             View.Set(rows);
