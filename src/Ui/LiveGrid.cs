@@ -177,8 +177,8 @@ public sealed class RowView : Grid
             // The fade covers 3500 ms from closing. A row redrawn partway starts at the opacity it
             // had reached: 1750 ms after closing, remain is 1750 and it goes from 0.4 to 0.2 over
             // 1750 ms.
-            double remain = Math.Max(0, 3500 - (t0 - row.ClosedAt));
-            BeginAnimation(OpacityProperty, new DoubleAnimation(0.25 + 0.3 * remain / 3500, 0.2, TimeSpan.FromMilliseconds(remain)));
+            double remain = Math.Max(0, LiveGrid.LingerMs - (t0 - row.ClosedAt));
+            BeginAnimation(OpacityProperty, new DoubleAnimation(0.25 + 0.3 * remain / LiveGrid.LingerMs, 0.2, TimeSpan.FromMilliseconds(remain)));
             return;
         }
         // A row that is not closing is painted back to full: rows are reused, so one that left
