@@ -42,7 +42,7 @@ public sealed class MainWindow : Window
     readonly WrapPanel _favourites = new WrapPanel { Margin = new Thickness(26, 0, 26, 4) };
     readonly TextBlock _licence = Kit.T("", 12, Kit.Dim, bold: true);
     bool _wasFull = true;
-    Switchboard.Ui.LookupAnswer? _lookup;
+    LookupAnswer? _lookup;
     string _favSig = "";
     public bool Quitting;
 
@@ -116,14 +116,14 @@ public sealed class MainWindow : Window
         _stop = Kit.Danger("Stop", () =>
         {
             // Stop does nothing unless there is both an owner and a snapshot to act on.
-            if (_lookup?.Owner is { } owner && _last?.Snap is { } snap) Switchboard.Ui.Act.Stop(this, owner.Proc, owner, snap);
+            if (_lookup?.Owner is { } owner && _last?.Snap is { } snap) Act.Stop(this, owner.Proc, owner, snap);
         });
         _show = Kit.Ghost("Show", () => { if (_lookup is { Free: false } l) RevealPort(l.Port); });
         _stop.Margin = new Thickness(12, 0, 0, 0);
         _show.Margin = new Thickness(8, 0, 0, 0);
         _stop.Visibility = _show.Visibility = Visibility.Collapsed;
         // Every edit answers from the current snapshot right away and then asks for fresh data.
-        _port.TextChanged += (_, _) => { Answer(); Switchboard.Ui.Act.RefreshNow?.Invoke(); };
+        _port.TextChanged += (_, _) => { Answer(); Act.RefreshNow?.Invoke(); };
         // Only ASCII digits can be typed. Answer still checks the range 1 to 65535, so 0 or 99999
         // gets the range message.
         _port.PreviewTextInput += (_, e) => e.Handled = !e.Text.All(char.IsAsciiDigit);

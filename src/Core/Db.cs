@@ -41,7 +41,7 @@ public sealed class Db : IDisposable
         c.CommandText = sql;
         // A null argument is sent as DBNull, which SQLite stores as NULL; for example, a null
         // close time keeps a span open.
-        foreach (var (name, value) in args) c.Parameters.AddWithValue(name, (object?)value ?? DBNull.Value);
+        foreach (var (name, value) in args) c.Parameters.AddWithValue(name, value ?? DBNull.Value);
         return c;
     }
 

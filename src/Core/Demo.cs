@@ -23,7 +23,7 @@ public static class Demo
     static Proc P(int pid, string name, string? path, string description, string publisher, Signed signed,
         string? user, string? cmd, long startedMin, params Svc[] services)
     {
-        var p = new Proc
+        return new Proc
         {
             Pid = pid, Name = name, Path = path, Description = description, Publisher = publisher,
             Signed = signed, User = user, CommandLine = cmd, Started = _now - startedMin * Fmt.Min,
@@ -34,7 +34,6 @@ public static class Demo
             Limited = user is null,
             CatalogSigned = signed == Signed.Yes && publisher == "Microsoft Windows",
         };
-        return p;
     }
     /// <summary>
     /// Builds a listener whose socket opened openMin minutes before _now. rule and explain are

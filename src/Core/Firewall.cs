@@ -282,7 +282,7 @@ public static class Firewall {
 		// A rule naming no program matches on its other conditions alone.
 		if (r.App == null) return 1;
 		if (r.App.Equals("System", StringComparison.OrdinalIgnoreCase))
-			return p.IsSystem != false ? 1 : 0;
+			return p.IsSystem ? 1 : 0;
 		// A system process matches only rules naming "System" or no program at all.
 		if (p.IsSystem) return 0;
 		// An elevated process withholds its path; the executable's name is the tiebreak then,

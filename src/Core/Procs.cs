@@ -223,7 +223,7 @@ public static class Procs
     /// prefixes are returned whole rather than guessed at.</summary>
     private static unsafe string? PathWithoutOpening(int pid)
     {
-        var buffer = (byte*)NativeMemory.AllocZeroed(unchecked((nuint)2048));
+        var buffer = (byte*)NativeMemory.AllocZeroed(2048);
         try
         {
             // The request is a pid followed by a counted string (length, max length, buffer) that

@@ -42,7 +42,7 @@ public sealed class AppsPage : ListPage
             RenderDetail();
         };
         View.MenuFor = row => row.Tag is Proc p && Snap != null
-            ? Act.Menu(this, p, null, Snap, row.Text!, null) : null;
+            ? Act.Menu(this, p, null, Snap, row.Text, null) : null;
 
         Lay(Toolbar());
     }

@@ -34,8 +34,7 @@ public sealed class LicencePage : PageBase
 
     private static Button Btn(string text)
     {
-        var b = new Button { Content = text, Margin = new Thickness(0, 0, 10, 0) };
-        return b;
+        return new Button { Content = text, Margin = new Thickness(0, 0, 10, 0) };
     }
 
     private static StackPanel Line(params UIElement[] kids)
@@ -178,7 +177,7 @@ public sealed class LicencePage : PageBase
     {
         // UseShellExecute hands the URL to the default browser; a failure is only logged, so a
         // missing browser never breaks the page.
-        try { var p = Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); p?.Dispose(); }
+        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose(); }
         catch (Exception ex) { Log.Write("Open link: " + ex.Message); }
     }
 

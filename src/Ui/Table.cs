@@ -71,11 +71,10 @@ public sealed class Table : Grid
             for (int i = 0; i < _cols.Length && i < rows[r].Length; i++)
             {
                 var cell = rows[r][i];
-                double size = i == 0 ? 12.5 : 12.5;
                 // A null brush from the color callback falls back to the default, where the first
                 // column is bright and the rest are dimmed.
                 var fg = color?.Invoke(r, i) ?? (i == 0 ? Kit.Fg : Kit.Dim);
-                var t = Kit.T(cell, size, fg, wrap: wrap);
+                var t = Kit.T(cell, 12.5, fg, wrap: wrap);
                 // On clickable rows the text ignores the mouse, so hover and clicks reach the hit
                 // area underneath.
                 t.IsHitTestVisible = click == null;
