@@ -84,24 +84,24 @@ public sealed class MainWindow : Window
         var menu = new StackPanel();
         foreach (var b in _nav.Values) menu.Children.Add(b);
 
-        var footerGrid = new DockPanel { Margin = new Thickness(22, 12, 14, 18) };
+        var footer = new DockPanel { Margin = new Thickness(22, 12, 14, 18) };
         _statusDot.VerticalAlignment = VerticalAlignment.Top;
         _statusDot.Margin = new Thickness(0, 4, 9, 0);
         DockPanel.SetDock(_statusDot, Dock.Left);
-        footerGrid.Children.Add(_statusDot);
-        footerGrid.Children.Add(_status);
+        footer.Children.Add(_statusDot);
+        footer.Children.Add(_status);
         _licence.Margin = new Thickness(22, 0, 14, 0);
         _licence.Cursor = Cursors.Hand;
         _licence.MouseLeftButtonUp += (_, _) => Go("Licence");
         var side = new DockPanel { Background = Kit.Side };
         DockPanel.SetDock(brand, Dock.Top);
-        DockPanel.SetDock(footerGrid, Dock.Bottom);
+        DockPanel.SetDock(footer, Dock.Bottom);
         // Bottom-docked children stack in the order they are added. The footer is added first, so
         // it sits at the very bottom with the licence label above it, and the menu, added last,
         // fills the rest.
         DockPanel.SetDock(_licence, Dock.Bottom);
         side.Children.Add(brand);
-        side.Children.Add(footerGrid);
+        side.Children.Add(footer);
         side.Children.Add(_licence);
         side.Children.Add(menu);
 

@@ -371,7 +371,7 @@ public static partial class SystemPorts
                 {
                     var target = $"{rule.ConnectAddress}:{rule.ConnectPort}";
                     var onVirtual = IPAddress.TryParse(rule.ConnectAddress, out var tip)
-                                    && _adapters.Any(a => a.Value.Virtual && SameSubnet24(a.Key, tip))
+                                    && _adapters.Any(a => a.Value.Virtual && SameSubnet20(a.Key, tip))
                         ? " (an address on a WSL or Hyper-V virtual network)"
                         : "";
                     lines.Add("Port-proxy rule: Windows' IP Helper service listens here only to pass connections on to " + target + onVirtual + ". Nothing on this PC answers on this port itself. The rule was added with \"netsh interface portproxy\"; removing the rule closes the port.");
@@ -392,7 +392,7 @@ public static partial class SystemPorts
         return string.Join("\n", lines);
     }
 
-    private static bool SameSubnet24(IPAddress a, IPAddress b)
+    private static bool SameSubnet20(IPAddress a, IPAddress b)
     {
         if (a.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork
             || b.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) return false;

@@ -82,8 +82,8 @@ public sealed class HistoryPage : PageBase
 
     public void ShowPort(int port)                    // from a row elsewhere
     {
-        // _rev is not reset to -1 here, so the filtered view is built on the next Update instead
-        // of at once.
+        // _rev is reset to -1 here, so the filtered view is built on the next Update instead of at
+        // once.
         _port = port;
         _rev = -1;
     }

@@ -35,7 +35,7 @@ public static class Lookup
             // unknown times (0) sorted last.
             var l = group.OrderByDescending(l => l.Sock.Tcp).ThenBy(l => l.Sock.Created == 0 ? long.MaxValue : l.Sock.Created).First();
             var p = l.Proc;
-            string data = string.Join("+", group.Select(l => l.Sock.Proto).Distinct().Order());
+            string protos = string.Join("+", group.Select(l => l.Sock.Proto).Distinct().Order());
             string who = p.Friendly != "" ? $"{p.Name} ({p.Friendly}, PID {p.Pid})" : $"{p.Name} (PID {p.Pid})";
             // Service names beginning "One of" are left out of the line.
             if (l.Service != "" && !l.Service.StartsWith("One of")) who += ", service " + l.Service;
@@ -46,7 +46,7 @@ public static class Lookup
             // The exposure shown is the widest of the group's sockets, so one wide socket is not
             // hidden behind a narrow one.
             var widest = group.OrderByDescending(l => l.Reach).ThenByDescending(l => l.Exposed).First();
-            lines.Add($"{data} {port}: {who}{when} · {widest.Exposure}");
+            lines.Add($"{protos} {port}: {who}{when} · {widest.Exposure}");
         }
         // Owner prefers a TCP socket; SingleOwner is true only when all sockets share one PID.
         var first = on.OrderByDescending(l => l.Sock.Tcp).First();
