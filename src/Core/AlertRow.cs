@@ -1,5 +1,3 @@
-using Microsoft.Data.Sqlite;
-
 namespace Switchboard.Core;
 
 /// <summary>One row of the alert feed.</summary>

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using Switchboard.Core;
 
 namespace Switchboard.Core;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Windows.Controls;
 using System.Windows.Media;
 using Switchboard.Core;
 

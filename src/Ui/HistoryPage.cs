@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
 using Switchboard.Core;
-using Color = System.Windows.Media.Color;
 using Brush = System.Windows.Media.Brush;
-using Brushes = System.Windows.Media.Brushes;
 using Cursors = System.Windows.Input.Cursors;
-using Window = System.Windows.Window;
 
 namespace Switchboard.Ui;
 
